@@ -11,7 +11,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using BelmeRen.Services;
-using BelmeRen.Services.GlobalizationService;
+using static BelmeRen.Services.GlobalizationService;
 using BelmeRen.Views;
 
 namespace BelmeRen
