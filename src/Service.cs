@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Net.Http;
 using System.Timers;
@@ -10,6 +11,7 @@ using Xamarin.Forms;
 using System.Net.Sockets;
 using Xamarin.Essentials;
 using BelmeRen.Embedded;
+using Rg.Plugins.Popup.Services;
 
 namespace BelmeRen
 {
@@ -74,6 +76,18 @@ namespace BelmeRen
         {
             public static void ToggleIndicator(bool Navigating)
             {
+                // Shows the loading popup while a page loads, with screen sleep off until it closes.
+                PopupNavigation popups = PopupNavigation.Instance;
+                if (Navigating && !popups.PopupStack.Any(page => page is Page_P010))
+                {
+                    Service.Instance?.ScleenSleepDisabled(true);
+                    popups.PushAsync(new Page_P010());
+                }
+                else if (!Navigating && popups.PopupStack.LastOrDefault() is Page_P010)
+                {
+                    Service.Instance?.ScleenSleepDisabled(false);
+                    popups.PopAsync(false);
+                }
             }
         }
 
