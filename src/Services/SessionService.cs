@@ -46,7 +46,7 @@ namespace BelmeRen.Services
     }
 
     private readonly string SESSION_FILENAME = "session";
-    private readonly string REQUEST_URL_BASE = "https://my.brivebex.co.jp/auth/app";
+    private readonly string REQUEST_URL_BASE = Environment.GetEnvironmentVariable("BELMEREN_AUTH_URL") ?? "https://my.brivebex.co.jp/auth/app";
     private readonly string REQUEST_ORIGIN = "https://my.brivebex.co.jp";
 
     private class Certificate
