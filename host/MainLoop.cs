@@ -19,18 +19,6 @@ namespace BelmeRen.Host
 
         public override void Post(SendOrPostCallback d, object state) => _queue.Add(() => d(state));
 
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (Thread.CurrentThread == Thread)
-            {
-                d(state);
-                return;
-            }
-            using var done = new ManualResetEventSlim();
-            _queue.Add(() => { try { d(state); } finally { done.Set(); } });
-            done.Wait();
-        }
-
         public override void OperationStarted() => Interlocked.Increment(ref _operations);
 
         public override void OperationCompleted() => Interlocked.Decrement(ref _operations);

@@ -81,10 +81,10 @@ namespace BelmeRen.Host
                         break;
                     case "type":
                         int equals = argument.IndexOf('=');
-                        Type(argument.Substring(0, Math.Max(equals, 0)).Trim(), argument.Substring(equals + 1).Trim());
+                        Fill(argument.Substring(0, Math.Max(equals, 0)).Trim(), argument.Substring(equals + 1).Trim());
                         break;
                     case "link":
-                        FollowLink(int.Parse(argument));
+                        FollowLink(int.TryParse(argument, out int number) ? number : 0);
                         break;
                     case "go":
                         _renderers.FirstOrDefault()?.Load(argument, WebNavigationEvent.NewPage);
@@ -189,7 +189,7 @@ namespace BelmeRen.Host
             Console.WriteLine($"nothing to tap: {text}");
         }
 
-        private void Type(string placeholder, string text)
+        private void Fill(string placeholder, string text)
         {
             Entry entry = Visible(Front).OfType<Entry>().FirstOrDefault(e => e.Placeholder == placeholder);
             if (entry == null)
