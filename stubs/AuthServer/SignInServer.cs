@@ -65,9 +65,12 @@ public static class SignInServer
             else
             {
                 sessionId = SessionId(aes, form["session"]);
-                if (!Change(() => sessions.Contains(sessionId)))
+                lock (sessions)
                 {
-                    return Error("unknown session");
+                    if (!sessions.Contains(sessionId))
+                    {
+                        return Error("unknown session");
+                    }
                 }
             }
             SetCookie(context, sessionId, DateTime.UtcNow.AddDays(30));
