@@ -144,9 +144,23 @@ namespace BelmeRen.Host
             }
         }
 
+        /// <summary>
+        /// The element and its descendants, leaving out what is hidden and all that it holds.
+        /// </summary>
         private static IEnumerable<Element> Visible(Element element)
         {
-            return Descendants(element).Where(e => !(e is VisualElement v) || Ancestors(v).All(a => !(a is VisualElement va) || va.IsVisible));
+            if (element is VisualElement visual && !visual.IsVisible)
+            {
+                yield break;
+            }
+            yield return element;
+            foreach (Element child in ((IElementController)element).LogicalChildren)
+            {
+                foreach (Element descendant in Visible(child))
+                {
+                    yield return descendant;
+                }
+            }
         }
 
         private static IEnumerable<Element> Ancestors(Element element)
