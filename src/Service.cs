@@ -77,16 +77,15 @@ namespace BelmeRen
             public static void ToggleIndicator(bool Navigating)
             {
                 // Shows the loading popup while a page loads, with screen sleep off until it closes.
-                PopupNavigation popups = PopupNavigation.Instance;
-                if (Navigating && !popups.PopupStack.Any(page => page is Page_P010))
+                if (Navigating && !PopupNavigation.Instance.PopupStack.Any(page => page is Page_P010))
                 {
                     Service.Instance?.ScleenSleepDisabled(true);
-                    popups.PushAsync(new Page_P010());
+                    PopupNavigation.Instance.PushAsync(new Page_P010());
                 }
-                else if (!Navigating && popups.PopupStack.LastOrDefault() is Page_P010)
+                else if (!Navigating && PopupNavigation.Instance.PopupStack.LastOrDefault() is Page_P010)
                 {
                     Service.Instance?.ScleenSleepDisabled(false);
-                    popups.PopAsync(false);
+                    PopupNavigation.Instance.PopAsync(false);
                 }
             }
         }
