@@ -95,6 +95,9 @@ namespace BelmeRen.Host
                     case "answer":
                         Answer(argument);
                         break;
+                    case "network" when argument == "none" || argument == "internet":
+                        Environment.SetEnvironmentVariable("DEVICE_NETWORK", argument);
+                        break;
                     default:
                         Console.WriteLine($"unknown command: {command}");
                         break;

@@ -119,8 +119,7 @@ namespace BelmeRen.Tests
             Assert.DoesNotContain("Page_P010", run.Screen);
 
             // Offline, the navigation is cancelled and the popup stays until it is tapped.
-            Environment.SetEnvironmentVariable("DEVICE_NETWORK", "none");
-            run.Do("go https://order.shop.example/app/item/2", "answer OK");
+            run.Do("network none", "go https://order.shop.example/app/item/2", "answer OK");
             Assert.Contains("popup: Page_P010", run.Screen);
             Assert.Contains("screen sleep: enabled", run.Do("tap page"));
             Assert.DoesNotContain("Page_P010", run.Screen);
@@ -190,16 +189,12 @@ namespace BelmeRen.Tests
         public void Offline_a_start_page_link_and_a_shop_navigation_give_the_offline_alert()
         {
             using var run = new AppRun();
-            Environment.SetEnvironmentVariable("DEVICE_NETWORK", "none");
-            run.Do("link 2");
+            run.Do("network none", "link 2");
             Assert.Contains("page: Page_C011", run.Screen);
             Assert.Contains("The Internet connection appears to be offline.\n  [OK]", run.Screen);
             run.Do("answer OK");
 
-            Environment.SetEnvironmentVariable("DEVICE_NETWORK", null);
-            run.Do("link 2");
-            Environment.SetEnvironmentVariable("DEVICE_NETWORK", "none");
-            run.Do("go https://order.shop.example/app/item/1");
+            run.Do("network internet", "link 2", "network none", "go https://order.shop.example/app/item/1");
             Assert.Contains($"web: {ShopUrlEn}\n", run.Screen);
             Assert.Contains("The Internet connection appears to be offline.\n  [OK]", run.Screen);
         }
