@@ -135,31 +135,19 @@ namespace BelmeRen.Host
             page.Layout(ScreenBounds);
         }
 
-        private static IEnumerable<Element> Descendants(Element element)
-        {
-            yield return element;
-            foreach (Element child in ((IElementController)element).LogicalChildren)
-            {
-                foreach (Element descendant in Descendants(child))
-                {
-                    yield return descendant;
-                }
-            }
-        }
-
         /// <summary>
-        /// The element and its descendants, leaving out what is hidden and all that it holds.
+        /// The element and its descendants; when visibleOnly, leaving out what is hidden and all that it holds.
         /// </summary>
-        private static IEnumerable<Element> Visible(Element element)
+        private static IEnumerable<Element> Descendants(Element element, bool visibleOnly = false)
         {
-            if (element is VisualElement visual && !visual.IsVisible)
+            if (visibleOnly && element is VisualElement visual && !visual.IsVisible)
             {
                 yield break;
             }
             yield return element;
             foreach (Element child in ((IElementController)element).LogicalChildren)
             {
-                foreach (Element descendant in Visible(child))
+                foreach (Element descendant in Descendants(child, visibleOnly))
                 {
                     yield return descendant;
                 }
@@ -181,7 +169,7 @@ namespace BelmeRen.Host
 
         private void Tap(string text)
         {
-            Element target = Visible(Front).FirstOrDefault(e => e.StyleId == text || TextOf(e) == text);
+            Element target = Descendants(Front, visibleOnly: true).FirstOrDefault(e => e.StyleId == text || TextOf(e) == text);
             if (target is Button button)
             {
                 if (button.IsEnabled)
@@ -208,7 +196,7 @@ namespace BelmeRen.Host
 
         private void Fill(string placeholder, string text)
         {
-            Entry entry = Visible(Front).OfType<Entry>().FirstOrDefault(e => e.Placeholder == placeholder);
+            Entry entry = Descendants(Front, visibleOnly: true).OfType<Entry>().FirstOrDefault(e => e.Placeholder == placeholder);
             if (entry == null)
             {
                 Console.WriteLine($"no entry: {placeholder}");
@@ -303,7 +291,7 @@ namespace BelmeRen.Host
         private void Describe(Page page, string kind, StringBuilder screen)
         {
             screen.AppendLine($"{kind}: {page.GetType().Name}" + (page.BackgroundColor == Color.Default ? "" : " " + Hex(page.BackgroundColor)));
-            foreach (Element element in Visible(page))
+            foreach (Element element in Descendants(page, visibleOnly: true))
             {
                 switch (element)
                 {
