@@ -4,10 +4,12 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading.Tasks;
 using BelmeRen.AuthServer;
 using BelmeRen.Host;
 using BelmeRen.Services;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Rg.Plugins.Popup.Services;
 using Xunit;
@@ -72,14 +74,33 @@ namespace BelmeRen.Tests
             return Output.Substring(start);
         }
 
+        /// <summary>
+        /// Lets the phone run until the app shows an alert, as long as a request's timeout takes
+        /// (100 seconds); a command that changes nothing keeps the phone's main loop turning.
+        /// </summary>
+        public void WaitForAlert()
+        {
+            for (int i = 0; i < 6 && !Screen.Contains("\nalert: "); ++i)
+            {
+                Phone.Do("network internet");
+            }
+        }
+
         public string LogIn()
         {
             return Do("link 2", "tap Log In", "type Username or Email Address = alice", "type Password = wonderland1", "tap Log In");
         }
 
-        public static void StartServer()
+        /// <summary>
+        /// Starts the sign-in stand-in; a middleware given here sees each request first.
+        /// </summary>
+        public static void StartServer(Func<HttpContext, Func<Task>, Task> middleware = null)
         {
             _server = SignInServer.Create(new[] { "--urls", AuthUrl });
+            if (middleware != null)
+            {
+                _server.Use(middleware);
+            }
             _server.Start();
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BelmeRen.Tests
@@ -53,6 +55,38 @@ namespace BelmeRen.Tests
                 }
                 run.Do("answer Retry", "link 2");
                 Assert.Contains("label: Log Out", run.Screen);
+            }
+
+            // A server that does not answer in time, first to the key and then to the login, is
+            // unreachable too: each timeout gives the alert, and the stored session stays.
+            AppRun.StopServer();
+            int keys = 0;
+            AppRun.StartServer(async (context, next) =>
+            {
+                if (context.Request.Path == "/login/" || Interlocked.Increment(ref keys) == 1)
+                {
+                    await Task.Delay(Timeout.Infinite, context.RequestAborted).ContinueWith(_ => { });
+                    return;
+                }
+                await next();
+            });
+            using (var run = new AppRun(keepSession: true))
+            {
+                try
+                {
+                    run.WaitForAlert();
+                    Assert.Contains("page: BlankPage", run.Screen);
+                    Assert.Contains("[Retry]", run.Screen);
+                    run.Do("answer Retry");
+                    run.WaitForAlert();
+                    Assert.Contains("[Retry]", run.Screen);
+                    Assert.True(File.Exists(AppRun.SessionFile));
+                }
+                finally
+                {
+                    AppRun.StopServer();
+                    AppRun.StartServer();
+                }
             }
         }
 

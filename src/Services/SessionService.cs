@@ -245,8 +245,8 @@ namespace BelmeRen.Services
             client.DefaultRequestHeaders.Add("Origin", REQUEST_ORIGIN);
             client.DefaultRequestHeaders.Add("User-Agent", Service._custom_user_agent);
             // EnsureSuccessStatusCode throws HttpRequestException for a non-2xx reply, and that
-            // exception passes through unchanged. Any other failure is rethrown as
-            // HttpRequestException carrying only the message.
+            // exception passes through unchanged. Any other failure, a timeout included, is
+            // rethrown as HttpRequestException carrying only the message.
             HttpResponseMessage response = (await client.PostAsync(REQUEST_URL_BASE + @"/login/", request_parameters)).EnsureSuccessStatusCode();
             session = JsonSerializer.Deserialize<Session>(await response.Content.ReadAsStringAsync());
             await CookieService.SetCookiesAsync(response);
@@ -255,8 +255,9 @@ namespace BelmeRen.Services
           {
             throw;
           }
-          catch (TaskCanceledException)
+          catch (TaskCanceledException exception)
           {
+            throw new HttpRequestException(exception.Message);
           }
           catch (Exception exception)
           {
@@ -271,8 +272,6 @@ namespace BelmeRen.Services
           }
           else
           {
-            // Also reached on timeout or cancellation. The swallowed exception leaves the new
-            // Session with a null Status, so the stored session file is deleted in that case too.
             File.Delete(path);
             Authenticated = false;
           }
@@ -500,8 +499,10 @@ namespace BelmeRen.Services
       {
         throw;
       }
-      catch (TaskCanceledException)
+      catch (TaskCanceledException exception)
       {
+        // A timeout surfaces as HttpRequestException, as an unreachable server does.
+        throw new HttpRequestException(exception.Message);
       }
       catch (Exception exception)
       {
@@ -512,8 +513,6 @@ namespace BelmeRen.Services
       // if invalid
       if (!valid)
       {
-        // Also reached after cancellation, because valid stays false. A timeout therefore surfaces
-        // as InvalidPublicKeyException.
         rsa.Dispose();
         throw new InvalidPublicKeyException();
       }
