@@ -56,13 +56,15 @@ namespace BelmeRen.Tests
             response.Headers.Add("Set-Cookie", "short=2; path=/; expires=Tue, 14-Dec-99 10:00:00 GMT; domain=shop.example");
             response.Headers.Add("Set-Cookie", "lasting=3; path=/; domain=.shop.example");
             response.Headers.Add("Set-Cookie", "stale=4; path=/; expires=Thu, 01-Jan-1970 00:00:00 GMT; domain=.shop.example");
+            response.Headers.Add("Set-Cookie", "spaced=5; path=/; expires=Tue, 14 Dec 2100 10:00:00 GMT; domain=.shop.example");
+            response.Headers.Add("Set-Cookie", "flagged=6; path=/; domain=.shop.example; secure; HttpOnly");
             await CookieService.SetCookiesAsync(response);
-            Assert.Equal("long=1; short=2; lasting=3", run.Phone.Cookies.Container.GetCookieHeader(shop));
+            Assert.Equal("long=1; short=2; lasting=3; spaced=5; flagged=6", run.Phone.Cookies.Container.GetCookieHeader(shop));
 
             response = new HttpResponseMessage();
             response.Headers.Add("Set-Cookie", "long=1; path=/; expires=Thu, 01-Jan-1970 00:00:00 GMT; domain=.shop.example");
             await CookieService.SetCookiesAsync(response);
-            Assert.Equal("short=2; lasting=3", run.Phone.Cookies.Container.GetCookieHeader(shop));
+            Assert.Equal("short=2; lasting=3; spaced=5; flagged=6", run.Phone.Cookies.Container.GetCookieHeader(shop));
         }
 
         [Fact]

@@ -167,7 +167,7 @@ namespace BelmeRen.Services {
 				foreach(string header in message_.Headers.GetValues("Set-Cookie")) {
 					// Attributes are matched only in this fixed order and casing; anything else
 					// leaves those groups empty.
-					var keyValueMatch = Regex.Match(header, @"(?<name>[^=]+)=(?<value>[^;]+)(?:; path=(?<path>[^;]+))?(?:; expires=(?<expires>[^;]+))?(?:; Max-Age=\d*)?(?:; path=(?<path>[^;]+))?(?:; domain=(?<domain>.+))?");
+					var keyValueMatch = Regex.Match(header, @"(?<name>[^=]+)=(?<value>[^;]+)(?:; path=(?<path>[^;]+))?(?:; expires=(?<expires>[^;]+))?(?:; Max-Age=(?<maxage>\d*))?(?:; path=(?<path>[^;]+))?(?:; domain=(?<domain>[^;]+))?");
 					string expire = keyValueMatch.Groups["expires"].Value;
 					if(!string.IsNullOrEmpty(expire)) {
 						/// https://stackoverflow.com/a/13440391
@@ -181,24 +181,24 @@ namespace BelmeRen.Services {
 								Expires = DateTime.ParseExact(expiredMatch.Groups[1].Value + "20" + expiredMatch.Groups[2].Value, "dd-MMM-yyyy HH:mm:ss Z", CultureInfo.InvariantCulture)
 							});
 						} else {
-							Match _expiredMatch = Regex.Match(expire, @"[^,],+ (\d{2}-\w{3}-\d{4} \d{2}:\d{2}:\d{2} GMT)");
+							Match _expiredMatch = Regex.Match(expire, @"[^,]+, (\d{2}[- ]\w{3}[- ]\d{4} \d{2}:\d{2}:\d{2} GMT)");
 							cookies.Add(new Cookie() {
 								Name = keyValueMatch.Groups["name"].Value,
 								Value = keyValueMatch.Groups["value"].Value,
 								Path = keyValueMatch.Groups["path"].Value,
 								Domain = keyValueMatch.Groups["domain"].Value.StartsWith(".") ? keyValueMatch.Groups["domain"].Value : "." + keyValueMatch.Groups["domain"].Value,
-								Expires = DateTime.ParseExact(_expiredMatch.Groups[1].Value, "dd-MMM-yyyy HH:mm:ss Z", CultureInfo.InvariantCulture)
+								Expires = DateTime.ParseExact(_expiredMatch.Groups[1].Value, new[] { "dd-MMM-yyyy HH:mm:ss Z", "dd MMM yyyy HH:mm:ss Z" }, CultureInfo.InvariantCulture, DateTimeStyles.None)
 							});
 						}
 					} else {
-						// Without an expires attribute the cookie never expires here, so only a
-						// later Set-Cookie can replace it.
+						// Without an expires attribute Max-Age sets the expiry; with neither the
+						// cookie never expires here, so only a later Set-Cookie can replace it.
 						cookies.Add(new Cookie() {
 							Name = keyValueMatch.Groups["name"].Value,
 							Value = keyValueMatch.Groups["value"].Value,
 							Path = keyValueMatch.Groups["path"].Value,
 							Domain = keyValueMatch.Groups["domain"].Value.StartsWith(".") ? keyValueMatch.Groups["domain"].Value : "." + keyValueMatch.Groups["domain"].Value,
-							Expires = DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc)
+							Expires = keyValueMatch.Groups["maxage"].Length > 0 ? DateTime.Now.AddSeconds(double.Parse(keyValueMatch.Groups["maxage"].Value, CultureInfo.InvariantCulture)) : DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc)
 						});
 					}
 				}
