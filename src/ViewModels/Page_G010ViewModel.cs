@@ -29,8 +29,8 @@ namespace BelmeRen.ViewModels {
 		};
 		private LoginPage _login;
 		/// <summary>
-		/// Stays null until a navigation happens while authenticated; logout reads its Value, so
-		/// that navigation must come first.
+		/// Stays null until a navigation happens while authenticated; logout takes null as not on
+		/// the cart.
 		/// </summary>
 		private bool? _cart;
 		/// <summary>
@@ -120,7 +120,7 @@ namespace BelmeRen.ViewModels {
 				} else {
 					var localization = GlobalizationService.LoginPage.FromCultureInfo(culture_);
 					// Logout is refused while the last navigation was to the cart.
-					if(_cart.Value) {
+					if(_cart == true) {
 						await Application.Current.MainPage.DisplayAlert(string.Empty, localization.LogoutNotAllowed, "OK");
 					} else if(await Application.Current.MainPage.DisplayAlert(string.Empty, localization.LogoutConfirmation, localization.LogoutConfirmationAccept, localization.LogoutConfirmationCancel)) {
 						try {
