@@ -39,9 +39,9 @@ namespace BelmeRen.Models
             // CalculateDistance returns kilometres, scaled here to metres; for example, 1.234 km
             // gives 1234.0.
             double distance_ = Location.CalculateDistance(Location, Present, DistanceUnits.Kilometers) * 1000.0;
-            // Distances below 1 m are dropped and the previous value is kept. Distance stays NaN
-            // until a value is accepted.
-            if (distance_ >= LOCATION_DISTANCE_DISPLACEMENT_THRESHOLD)
+            // The first distance is always taken; after it, changes below 1 m are dropped and the
+            // previous value is kept.
+            if (double.IsNaN(Distance) || Math.Abs(distance_ - Distance) >= LOCATION_DISTANCE_DISPLACEMENT_THRESHOLD)
             {
               Distance = distance_;
             }
