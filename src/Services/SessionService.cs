@@ -255,10 +255,6 @@ namespace BelmeRen.Services
           {
             throw;
           }
-          catch (TaskCanceledException exception)
-          {
-            throw new HttpRequestException(exception.Message);
-          }
           catch (Exception exception)
           {
             throw new HttpRequestException(exception.Message);
@@ -499,14 +495,9 @@ namespace BelmeRen.Services
       {
         throw;
       }
-      catch (TaskCanceledException exception)
-      {
-        // A timeout surfaces as HttpRequestException, as an unreachable server does.
-        throw new HttpRequestException(exception.Message);
-      }
       catch (Exception exception)
       {
-        // PEM, cast and JSON errors also surface here as HttpRequestException.
+        // Timeouts and PEM, cast and JSON errors also surface here as HttpRequestException.
         throw new HttpRequestException(exception.Message);
       }
 
